@@ -1,0 +1,36 @@
+using System.IO.Pipes;
+using System.IO;
+using System.Runtime.ExceptionServices;
+
+namespace TSLauncher
+{
+    internal class NPClient
+    {
+        private readonly string PipeName = string.Empty;
+
+        public NPClient(string pipename)
+        {
+            PipeName = pipename;
+        }
+
+        public void SendMessage(string message)
+        {
+            var pipeClient = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.None);
+            if (!pipeClient.IsConnected)
+                pipeClient.Connect();
+
+            StreamReader reader = new StreamReader(pipeClient);
+            StreamWriter writer = new StreamWriter(pipeClient);
+            if (reader.ReadLine() == "Waiting") /* Wait for signal */
+            {
+                try
+                {
+                    writer.WriteLine(message);
+                    writer.Flush();
+                    pipeClient.Close();
+                }
+                catch { }
+            }
+        }
+    }
+}
