@@ -63,12 +63,21 @@ namespace TSLauncher
                         writer.Flush();
 
                         pipeServer.WaitForPipeDrain();
-                        MessageQueue.Add(reader.ReadLine());
+                        string message = reader.ReadLine();
+                        if (message != null)
+                            MessageQueue.Add(message);
                     }
                     catch { }
                     finally
                     {
-                        pipeServer.WaitForPipeDrain();
+                        try
+                        {
+                            pipeServer.WaitForPipeDrain();
+                        }
+                        catch (IOException)
+                        {
+                            pipeServer.Disconnect(); /* The client has closed its end */
+                        }
                         if (pipeServer.IsConnected)
                             pipeServer.Disconnect();
                     }
@@ -97,7 +106,7 @@ namespace TSLauncher
                     {
                         CloseFlag = true;
                         if (EventHandler.Status == TaskStatus.Running)
-                            EventHandler.Dispose();
+                            return;
                     }
                     else if (message.ToLower().StartsWith("log"))
                         LogEvent(message);
