@@ -27,10 +27,14 @@ namespace TSLauncher
                 {
                     writer.WriteLine(message);
                     writer.Flush();
+                }
+                finally
+                {
                     pipeClient.Close();
                 }
-                catch { }
             }
+            else
+                pipeClient.Close();
         }
     }
 }
