@@ -126,7 +126,7 @@ namespace TSLauncher
         /// </summary>
         public void SendAssesmentResult(AssessmentResult r)
         {
-            Thread send = new Thread(() => this.SendSAssesmentMessage(r)); 
+            Thread send = new Thread(() => this.SendAssessmentMessage(r)); 
             send.Start();            
         }
 
@@ -173,7 +173,7 @@ namespace TSLauncher
             }
         }
 
-        private void SendStatusMessage(string message, string result, StatusType t, bool ISStatus)
+        private void SendStatusMessage(string message, string result, StatusType t, bool isStatus)
         {
 
             // When suppression is on, the file logs are still written. Only the status message is
@@ -208,7 +208,7 @@ namespace TSLauncher
                 dynamic smsevent = Activator.CreateInstance(Type.GetTypeFromProgID("Microsoft.SMS.Event"));
                 smsevent.EventType = smseventtype;
                 smsevent.SetProperty("Attribute403", Environment.MachineName);
-                smsevent.SetProperty("InsertionString1", ISStatus ? "TSLaunchStatus" : "TSLaunchLog");
+                smsevent.SetProperty("InsertionString1", isStatus ? "TSLaunchStatus" : "TSLaunchLog");
                 // LogId ties all messages from one Logger instance together. AdvertId goes in
                 // InsertionString10 and may be null if it was never set.
                 smsevent.SetProperty("InsertionString2", this.LogId);
@@ -241,7 +241,7 @@ namespace TSLauncher
             catch {  }
         }
 
-        private void SendSAssesmentMessage(AssessmentResult result)
+        private void SendAssessmentMessage(AssessmentResult result)
         {
 
             if (SuppressStatusTransmission)
