@@ -1,6 +1,5 @@
 using System.IO.Pipes;
 using System.IO;
-using System.Runtime.ExceptionServices;
 
 namespace TSLauncher
 {

@@ -5,7 +5,6 @@ using System.IO;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading.Tasks;
-using System.Security.Cryptography;
 
 namespace TSLauncher
 {
