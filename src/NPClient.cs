@@ -20,20 +20,18 @@ namespace TSLauncher
 
             StreamReader reader = new StreamReader(pipeClient);
             StreamWriter writer = new StreamWriter(pipeClient);
-            if (reader.ReadLine() == "Waiting") /* Wait for signal */
+            try
             {
-                try
+                if (reader.ReadLine() == "Waiting") /* Wait for signal */
                 {
                     writer.WriteLine(message);
                     writer.Flush();
                 }
-                finally
-                {
-                    pipeClient.Close();
-                }
             }
-            else
+            finally
+            {
                 pipeClient.Close();
+            }
         }
     }
 }
